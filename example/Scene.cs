@@ -99,10 +99,8 @@ namespace Example
                 var at = new Vector3(2.5f * Mathf.Cos(az * Mathf.Deg2Rad), 25f, 2.5f * Mathf.Sin(az * Mathf.Deg2Rad));
                 AddPart(v, fins[i], e, at, Quaternion.AngleAxis(-az, Vector3.up), m =>
                 {
-                    // pivot: right is radial, forward runs along the booster, up across it
-                    Transform pivot = Obj(m, "finPivot", Vector3.zero);
-                    pivot.localRotation = Quaternion.AngleAxis(-90f, Vector3.right);
-                    Rendered(Obj(pivot, "fin", Vector3.zero));
+                    // pivot: right is radial, up (the lattice's normal, through the cells) runs along the booster
+                    Rendered(Obj(Obj(m, "finPivot", Vector3.zero), "fin", Vector3.zero));
                 }, M("ModuleFENVAVANGridFin"));
             }
             AddPart(v, "PinA", e, new Vector3(0f, 27f, 0f), Quaternion.identity,
