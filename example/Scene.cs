@@ -197,7 +197,7 @@ namespace Example
             v.parts.Add(p);
             if (parent == null) v.rootPart = p;
             else { p.parent = parent; parent.children.Add(p); }
-            p.partInfo = new AvailablePart { name = name, title = name, partConfig = ConfigNode.Parse(string.Join("\n", modules)) };
+            p.partInfo = new AvailablePart { name = name, partConfig = ConfigNode.Parse(string.Join("\n", modules)) };
             Transform m = Obj(go.transform, "model", Vector3.zero);
             Obj(m, "collider", Vector3.zero).gameObject.AddComponent<Collider>();
             model(m);

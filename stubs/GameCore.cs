@@ -82,14 +82,13 @@ public class AttachNode
 public class AvailablePart
 {
     public string name;
-    public string title;
     public Part partPrefab;
     public ConfigNode partConfig;
 }
 
 public class Part : MonoBehaviour
 {
-    public enum HighlightType { Disabled, AlwaysOn, OnMouseOver }
+    public enum HighlightType { OnMouseOver }
 
     static uint nextFlightID = 1;
 
@@ -233,7 +232,7 @@ public class FlightCtrlState
 
 public class Vessel : MonoBehaviour
 {
-    public enum Situations { LANDED = 1, SPLASHED = 2, PRELAUNCH = 4, FLYING = 8, SUB_ORBITAL = 16, ORBITING = 32 }
+    public enum Situations { LANDED = 1, SPLASHED = 2, PRELAUNCH = 4, FLYING = 8 }
 
     public string vesselName;
     public List<Part> parts = new List<Part>();

@@ -42,7 +42,7 @@ public class KSPAction : Attribute
 [AttributeUsage(AttributeTargets.Class)]
 public class KSPAddon : Attribute
 {
-    public enum Startup { Instantly, MainMenu, Flight, EditorAny }
+    public enum Startup { Instantly }
 
     public Startup startup;
     public bool once;
@@ -190,7 +190,6 @@ public class NamedList<T> : IEnumerable<T>
     public NamedList(Func<T, string> key) { this.key = key; }
 
     public void Add(T item) => items.Add(item);
-    public int Count => items.Count;
     public T this[string name] => items.Find(i => key(i) == name);
     public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();

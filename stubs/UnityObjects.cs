@@ -112,9 +112,6 @@ namespace UnityEngine
         public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
 
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
-
         public void SetParent(Transform p, bool worldPositionStays = true)
         {
             Vector3 pos = position;
@@ -288,7 +285,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime = 0.02f;
-        public static float time;
         public static float unscaledTime;
     }
 
@@ -331,7 +327,6 @@ namespace UnityEngine
                 else if (c is Animation a && a.enabled) a.Advance(dt);
             }
             foreach (var c in now) if (Running(c)) Call(c, "Update");
-            Time.time += dt;
             Time.unscaledTime += dt;
         }
 

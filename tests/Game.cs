@@ -22,4 +22,11 @@ public sealed class Game
 
     public Part Part(string name) => Scene.FindPart(name);
     public T Module<T>(string part) where T : class => Part(part).FindModuleImplementing<T>();
+
+    /// <summary>A model object's turn from its parent, in degrees, signed by its axis's component (0 x, 1 y, 2 z).</summary>
+    public static float Turned(UnityEngine.Transform t, int axis)
+    {
+        t.localRotation.ToAngleAxis(out float angle, out UnityEngine.Vector3 about);
+        return angle * about[axis];
+    }
 }

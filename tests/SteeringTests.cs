@@ -5,12 +5,6 @@ using Xunit;
 
 public class SteeringTests
 {
-    static float Turned(Transform t)
-    {
-        t.localRotation.ToAngleAxis(out float angle, out Vector3 axis);
-        return angle * axis.x;
-    }
-
     [Fact]
     public void GridFinsTurnTheirShareOfThePilotsCommandIntoLatticeForce()
     {
@@ -24,7 +18,7 @@ public class SteeringTests
         Assert.Contains("Fin angle: 30.0°", paw);
         Assert.Contains("Flow through cells: 30.0°", paw);
         Assert.Contains("Fin force: 25.2 kN", paw);
-        Assert.Equal(30f, Turned(g.Part("FinA").FindModelTransform("fin")), 2);
+        Assert.Equal(30f, Game.Turned(g.Part("FinA").FindModelTransform("fin"), 0), 2);
         Assert.Equal(25.2f, g.Part("FinA").Rigidbody.force.magnitude, 1);   // applied to the part, in kN
         Assert.Equal(-1f, g.Module<ModuleFENVAVANGridFin>("FinC").shownCommand, 3);
         // roll goes to every fin; an axis switched off leaves the fin out of it
@@ -79,7 +73,7 @@ public class SteeringTests
         string set = g.Do("scene editor", "set FinA editorTest 45", "set Doubled editorTest 20", "set OneRow editorTest 20");
         Assert.Contains("Test deflection: 30°", set);                       // held to maxDeflection
         g.Do("wait 0.02");
-        Assert.Equal(30f, Turned(g.Part("FinA").FindModelTransform("fin")), 2);
+        Assert.Equal(30f, Game.Turned(g.Part("FinA").FindModelTransform("fin"), 0), 2);
         Assert.Contains("lift 17.25 kN along (0.00, 0.00, 1.00) at (3.71, 29.96, 5.97)", g.Do("lift FinA 0 100 0"));
         string flat = g.Do("set FinA editorTest 0", "wait 0.02", "lift FinA 0 100 0");
         Assert.Contains("lift 0.00 kN along (0.00, 0.00, 0.00)", flat);
@@ -102,7 +96,7 @@ public class SteeringTests
         Assert.Contains("Flap angle: 19°", paw);                            // rest 39° less the 20° range
         Assert.Contains("Flap command: 1.00", paw);
         Assert.Equal(59f, g.Module<ModuleFENVAVANFlap>("FlapAL").currentFold, 1);
-        Assert.Equal(-19f, Turned(g.Part("FlapFL").FindModelTransform("obj_ctrlSrf")), 2);
+        Assert.Equal(-19f, Game.Turned(g.Part("FlapFL").FindModelTransform("obj_ctrlSrf"), 0), 2);
         g.Do("action FlapFL FenvavanRetract", "wait 2");
         Assert.Equal(90f, fl.currentFold);
         Assert.Equal(0f, fl.flapCommand);

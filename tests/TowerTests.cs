@@ -4,12 +4,6 @@ using Xunit;
 
 public class TowerTests
 {
-    static float AngleAboutUp(Transform t)
-    {
-        t.localRotation.ToAngleAxis(out float angle, out Vector3 axis);
-        return angle * axis.y;
-    }
-
     [Fact]
     public void ChopsticksOpenAndCloseMirroredFromTheMenuAndActions()
     {
@@ -18,8 +12,8 @@ public class TowerTests
         Part p = g.Part("Chopsticks");
         var c = g.Module<ModuleFENVAVANChopsticks>("Chopsticks");
         Assert.Equal(16f, c.OpenAngle, 1);                      // 8°/s for 2 s
-        Assert.Equal(-16f, AngleAboutUp(p.FindModelTransform("ArmL")), 1);
-        Assert.Equal(16f, AngleAboutUp(p.FindModelTransform("ArmR")), 1);
+        Assert.Equal(-16f, Game.Turned(p.FindModelTransform("ArmL"), 1), 1);
+        Assert.Equal(16f, Game.Turned(p.FindModelTransform("ArmR"), 1), 1);
         Assert.Contains("Arms: Open 16°", g.Do("event Chopsticks StopArms", "wait 0.1", "paw Chopsticks"));
         g.Do("action Chopsticks ActToggle", "wait 0.5");        // a target above 0.5° counts as open: close
         Assert.Equal("Closing", c.StateText);
