@@ -305,8 +305,14 @@ namespace Example
                         foreach (Part p in FindVessel(w[1]).parts) p.Rigidbody.velocity = vel;
                         break;
                     }
-                case "pack": FindVessel(w[1]).packed = true; GameEvents.onVesselGoOnRails.Fire(FindVessel(w[1])); break;
-                case "unpack": FindVessel(w[1]).packed = false; GameEvents.onVesselGoOffRails.Fire(FindVessel(w[1])); break;
+                case "pack":
+                case "unpack":
+                    {
+                        Vessel v = FindVessel(w[1]);
+                        v.packed = cmd == "pack";
+                        (v.packed ? GameEvents.onVesselGoOnRails : GameEvents.onVesselGoOffRails).Fire(v);
+                        break;
+                    }
                 case "load":
                     {
                         ConfigurableJoint[] joints = FindPart(w[1]).gameObject.GetComponentsInChildren<ConfigurableJoint>();
