@@ -45,7 +45,7 @@ namespace Example
             {
                 var a = (KSPAddon)Attribute.GetCustomAttribute(t, typeof(KSPAddon));
                 if (a == null || (a.once && !startedOnce.Add(t))) continue;
-                typeof(GameObject).GetMethod("AddComponent").MakeGenericMethod(t).Invoke(new GameObject(t.Name), null);
+                new GameObject(t.Name).AddComponent(t);
             }
         }
 

@@ -121,14 +121,17 @@ public class Part : MonoBehaviour
     public PartModule AddModule(ConfigNode node)
     {
         Type type = ModuleType(node.GetValue("name"));
-        var m = (PartModule)typeof(GameObject).GetMethod("AddComponent").MakeGenericMethod(type).Invoke(gameObject, null);
+        var m = (PartModule)gameObject.AddComponent(type);
         Modules.Add(m);
         m.Load(node);
         return m;
     }
 
+    static readonly Dictionary<string, Type> moduleTypes = new Dictionary<string, Type>();
+
     static Type ModuleType(string name)
     {
+        if (moduleTypes.TryGetValue(name, out Type known)) return known;
         foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())
         {
             if (a.IsDynamic) continue;
@@ -136,7 +139,7 @@ public class Part : MonoBehaviour
             try { types = a.GetTypes(); }
             catch (ReflectionTypeLoadException e) { types = e.Types; }
             foreach (Type t in types)
-                if (t != null && t.Name == name && typeof(PartModule).IsAssignableFrom(t)) return t;
+                if (t != null && t.Name == name && typeof(PartModule).IsAssignableFrom(t)) return moduleTypes[name] = t;
         }
         throw new ArgumentException("no part module " + name);
     }

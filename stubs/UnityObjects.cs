@@ -52,9 +52,11 @@ namespace UnityEngine
         public void SetActive(bool value) { activeSelf = value; }
 
         /// <summary>Adds the component and calls its Awake, public or private, as Unity does.</summary>
-        public T AddComponent<T>() where T : Component, new()
+        public T AddComponent<T>() where T : Component, new() => (T)AddComponent(typeof(T));
+
+        public Component AddComponent(Type type)
         {
-            var c = new T();
+            var c = (Component)Activator.CreateInstance(type);
             c.gameObject = this;
             components.Add(c);
             Loop.Add(c);
@@ -303,6 +305,7 @@ namespace UnityEngine
     public static class Loop
     {
         static readonly List<Component> live = new List<Component>();
+        static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 
         internal static void Add(Component c) => live.Add(c);
         internal static void Remove(Component c) => live.Remove(c);
@@ -336,11 +339,14 @@ namespace UnityEngine
         /// <summary>Calls a message method by name, public or private, declared on the type or a base.</summary>
         internal static void Call(Component c, string method)
         {
-            for (Type t = c.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+            // looked up once for each type, as the loop asks every step
+            if (!messages.TryGetValue((c.GetType(), method), out MethodInfo mi))
             {
-                MethodInfo mi = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-                if (mi != null) { mi.Invoke(c, null); return; }
+                for (Type t = c.GetType(); mi == null && t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                    mi = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                messages[(c.GetType(), method)] = mi;
             }
+            mi?.Invoke(c, null);
         }
     }
 }
