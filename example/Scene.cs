@@ -143,10 +143,11 @@ namespace Example
                 float side = i % 2 == 0 ? -1f : 1f;
                 AddPart(v, flaps[i], door, new Vector3(2.5f * side, i < 2 ? 8f : -8f, 0f), Quaternion.AngleAxis(side < 0f ? 180f : 0f, Vector3.up), m =>
                 {
-                    // hinge (the pivot's forward) along the ship, the plate reaching outward
+                    // pivot: x (the hinge) along the ship, y reaching outward with the plate on it,
+                    // forward out of the belly (-z), so every plate folds toward the back
                     Transform pivot = Obj(m, "flapPivot", Vector3.zero);
-                    pivot.localRotation = Quaternion.AngleAxis(-90f, Vector3.right);
-                    Rendered(Obj(pivot, "obj_ctrlSrf", new Vector3(0.5f, 0f, 0f)));
+                    pivot.localRotation = Quaternion.AngleAxis(-90f, Vector3.forward) * Quaternion.AngleAxis(side < 0f ? 0f : 180f, Vector3.up);
+                    Rendered(Obj(pivot, "obj_ctrlSrf", new Vector3(0f, 0.5f, 0f)));
                 }, flap);
             }
             Part rack = AddPart(v, "PezRack", door, new Vector3(0f, -1f, 0f), Quaternion.identity,

@@ -88,15 +88,22 @@ public class SteeringTests
     public void FlapsFoldFromTheirRestAngleByModeAndCommand()
     {
         var g = new Game();
-        g.Do("scene flight", "velocity Ship 0 -80 0", "controls 1 0 0", "wait 0.02");
+        // falling belly first, pitch folds the front pair one way and the aft pair the other
+        g.Do("scene flight", "velocity Ship 0 0 -80", "controls 1 0 0", "wait 0.02");
         var fl = g.Module<ModuleFENVAVANFlap>("FlapFL");
-        Assert.Equal(1f, fl.flapCommand, 3);
-        Assert.Equal(38.2f, fl.currentFold, 3);                             // 40°/s from 39°
+        Assert.Equal(-1f, fl.flapCommand, 3);
+        Assert.Equal(39.8f, fl.currentFold, 3);                             // 40°/s from 39°
         string paw = g.Do("wait 1", "paw FlapFL");
-        Assert.Contains("Flap angle: 19°", paw);                            // rest 39° less the 20° range
-        Assert.Contains("Flap command: 1.00", paw);
-        Assert.Equal(59f, g.Module<ModuleFENVAVANFlap>("FlapAL").currentFold, 1);
-        Assert.Equal(-19f, Game.Turned(g.Part("FlapFL").FindModelTransform("obj_ctrlSrf"), 0), 2);
+        Assert.Contains("Flap angle: 59°", paw);                            // rest 39° plus the 20° range
+        Assert.Contains("Flap command: -1.00", paw);
+        Assert.Equal(59f, g.Module<ModuleFENVAVANFlap>("FlapFR").currentFold, 1);
+        Assert.Equal(21.6f, g.Module<ModuleFENVAVANFlap>("FlapAL").currentFold, 1);
+        Assert.Equal(-59f, Game.Turned(g.Part("FlapFL").FindModelTransform("obj_ctrlSrf"), 0), 2);
+        // roll folds the left pair one way and the right pair the other
+        g.Do("controls 0 1 0", "wait 1");
+        Assert.Equal(-0.769f, fl.flapCommand, 3);
+        Assert.Equal(0.870f, g.Module<ModuleFENVAVANFlap>("FlapFR").flapCommand, 3);
+        Assert.Equal(-0.884f, g.Module<ModuleFENVAVANFlap>("FlapAL").flapCommand, 3);
         g.Do("action FlapFL FenvavanRetract", "wait 2");
         Assert.Equal(90f, fl.currentFold);
         Assert.Equal(0f, fl.flapCommand);
