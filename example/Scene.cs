@@ -340,6 +340,8 @@ namespace Example
         void StartScene(string which)
         {
             if (which != "flight" && which != "editor") throw new Refused("scene flight|editor");
+            // the game makes new parts for each scene, so these are started once
+            if (HighLogic.LoadedScene != GameScenes.LOADING) throw new Refused("one scene a run: start the example again for the other scene");
             bool editor = which == "editor";
             HighLogic.LoadedScene = editor ? GameScenes.EDITOR : GameScenes.FLIGHT;
             EditorLogic.fetch = editor ? new EditorLogic { ship = new ShipConstruct { parts = new List<Part>(Parts) } } : null;

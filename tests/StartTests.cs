@@ -28,6 +28,7 @@ public class StartTests
         Assert.Equal("no vessel Nope", g.Do("velocity Nope 0 0 0").Trim());
         Assert.Equal("unknown command: fly", g.Do("fly").Trim());
         Assert.Equal("no button Nope on Chopsticks", g.Do("scene flight", "event Chopsticks Nope").Split('\n')[1].Trim());
+        Assert.Equal("one scene a run: start the example again for the other scene", g.Do("scene editor").Trim());
         Assert.StartsWith("usage: set", g.Do("set Chopsticks"));
     }
 }
