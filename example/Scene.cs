@@ -101,13 +101,16 @@ namespace Example
                 {
                     // pivot: right is radial, up (the lattice's normal, through the cells) runs along the booster
                     Rendered(Obj(Obj(m, "finPivot", Vector3.zero), "fin", Vector3.zero));
-                }, M("ModuleFENVAVANGridFin"));
+                }, i == 3 ? M("ModuleFENVAVANGridFin", FinDMachEffects) : M("ModuleFENVAVANGridFin"));
             }
             AddPart(v, "PinA", e, new Vector3(0f, 27f, 0f), Quaternion.identity,
                 m => Obj(m, "CatchPoint", Vector3.zero), M("ModuleFENVAVANCatchPin"));
             AddPart(v, "PinB", e, new Vector3(0f, 27f, -2f), Quaternion.identity,
                 m => Obj(m, "CatchPoint", Vector3.zero), M("ModuleFENVAVANCatchPin", "pinFitted = False"));
         }
+
+        // FinD's own {key = Mach slope axial} rows: the built-in keys below Mach 0.6, more axial drag past it
+        const string FinDMachEffects = "MACH_EFFECTS\n{\nkey = 0 1 1\nkey = 0.6 1 1.05\nkey = 1 0.6 3\nkey = 2 0.85 1.6\nkey = 5 0.6 1\n}";
 
         const string EngineModesConfig = @"MODULE
 {

@@ -27,6 +27,9 @@ public class SteeringTests
         Assert.Equal(-1f, g.Module<ModuleFENVAVANGridFin>("FinB").shownCommand, 3);
         g.Do("set FinA finAuthority 50", "controls 1 0 0", "wait 2");
         Assert.Equal(15f, a.shownAngle, 2);
+        // past Mach 1, FinD's own MACH_EFFECTS axial row (2.75 at Mach 1.18) against the built-in 2.11
+        g.Do("air 1.2 340", "velocity Booster 0 -400 0", "wait 0.1");
+        Assert.Equal(1.31f, g.Module<ModuleFENVAVANGridFin>("FinD").shownForce / g.Module<ModuleFENVAVANGridFin>("FinB").shownForce, 2);
     }
 
     [Fact]
