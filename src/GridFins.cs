@@ -83,7 +83,7 @@ namespace FENVAVAN.StarCraft
             double ccrf = Math.Sqrt(fc * fc + fs * fs);
             // Abs treats flow from either end alike, so a stays within 0..90°.
             double a = Math.Atan2(ccrf, Math.Abs(fd));                 // angle between fin axis and airflow
-            o.flowAngle = a * 180.0 / Math.PI;
+            o.flowAngle = a;
             // With no usable sound speed Mach is 0, so the Mach-0 keys apply.
             o.mach = soundSpeed > 1.0 ? speed / soundSpeed : 0.0;
             o.q = 0.5 * rho * speed * speed;

@@ -312,7 +312,7 @@ namespace FENVAVAN.StarCraft
             {
                 shownForce = 0f;
             }
-            shownFlow = (float)flow.flowAngle;
+            shownFlow = (float)flow.flowAngle * Mathf.Rad2Deg;
         }
 
         public void Update()

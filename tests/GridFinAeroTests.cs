@@ -14,6 +14,7 @@ public class GridFinAeroTests
         Assert.Equal(0.44, Aero.NormalCoeff(10 * Math.PI / 180, 0), 2);
         GridFinFlow f = Aero.Force(new GV(0, 0, 100), S, D, C, 1.2, 340);
         Assert.Equal(6000, f.q, 6);
+        Assert.Equal(Math.PI / 2, f.flowAngle, 6);                          // radians, as GridFinFlow says
         // straight across the fin: the whole normal coefficient, 18 kN per unit at q = 6000 Pa on 3 m²
         Assert.Equal(f.cn * 18000, f.force.z, 6);
     }
