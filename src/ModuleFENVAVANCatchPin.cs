@@ -72,6 +72,7 @@ namespace FENVAVAN.StarCraft
         {
             GameEvents.onVesselGoOnRails.Remove(OnRails);
             DropJoint(forget: false);
+            RestoreCollisions();
         }
 
         private void OnRails(Vessel v)
