@@ -1,7 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
+using HarmonyLib;
 using UnityEngine;
-using Harmony_ = HarmonyLib.Harmony;
 
 namespace FENVAVAN.StarCraft
 {
@@ -144,10 +145,10 @@ namespace FENVAVAN.StarCraft
             try
             {
                 var orig = typeof(ModuleControlSurface).GetMethod("GetPotentialTorque",
-                    global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.Instance,
+                    BindingFlags.Public | BindingFlags.Instance,
                     null, new[] { typeof(Vector3).MakeByRefType(), typeof(Vector3).MakeByRefType() }, null);
-                var pre = typeof(FENVAVANFlapTorquePatch).GetMethod(nameof(Prefix), global::System.Reflection.BindingFlags.Static | global::System.Reflection.BindingFlags.Public);
-                new Harmony_("fenvavan.starcraft.flaptorque").Patch(orig, prefix: new global::HarmonyLib.HarmonyMethod(pre));
+                var pre = typeof(FENVAVANFlapTorquePatch).GetMethod(nameof(Prefix), BindingFlags.Static | BindingFlags.Public);
+                new Harmony("fenvavan.starcraft.flaptorque").Patch(orig, prefix: new HarmonyMethod(pre));
             }
             catch (Exception e) { Debug.LogError("[FENVAVAN] flap torque patch not applied (MechJeb will see the stock value): " + e.Message); }
         }
