@@ -220,9 +220,9 @@ namespace FENVAVAN.StarCraft
             if (speed < 1f) return Vector3.zero;              // at a standstill the lattice produces nothing
             // Density that makes the dynamic pressure 1 at this airspeed, so the result is the
             // torque per unit q.
-            double qHalf = 2d / ((double)speed * speed);
-            var fPos = FlowAt(maxDeflection, air, qHalf).force;
-            var fNeg = FlowAt(-maxDeflection, air, qHalf).force;
+            double unitQDensity = 2d / ((double)speed * speed);
+            var fPos = FlowAt(maxDeflection, air, unitQDensity).force;
+            var fNeg = FlowAt(-maxDeflection, air, unitQDensity).force;
             var tPos = Vector3.Cross(CopAt(maxDeflection) - com, U(fPos));
             var tNeg = Vector3.Cross(CopAt(-maxDeflection) - com, U(fNeg));
             // Difference between the two extremes, so this is the full swing from -maxDeflection
@@ -239,18 +239,18 @@ namespace FENVAVAN.StarCraft
             if (!FenvavanActive) return;
 
             var set = Controls();
-            float sw, pw, yw;
+            float gp, gr, gy;
             Vector3 direction;
-            if (!FENVAVANControlAllocator.Allocate(vessel, set, this, out sw, out pw, out yw, out direction)) return;
+            if (!FENVAVANControlAllocator.Allocate(vessel, set, this, out gp, out gr, out gy, out direction)) return;
             int n = FENVAVANControlAllocator.ActiveCount(set);
             // Also keeps the division by n in the scale step off zero.
             if (n == 0) return;
 
-            double qHalf = 0.5 * part.atmDensity * AirAt(CopAt(angle)).sqrMagnitude;
+            double q = 0.5 * part.atmDensity * AirAt(CopAt(angle)).sqrMagnitude;
             // This is full dynamic pressure in Pa. It is taken to kN, halved, scaled by the
             // authority % and split over the n active controls. Example: 10000 Pa, 100 %, n = 4
             // gives 10 · 0.5 · 1 / 4 = 1.25.
-            float scale = (float)(qHalf * 0.001) * 0.5f * finAuthority * 0.01f / n;
+            float scale = (float)(q * 0.001) * 0.5f * finAuthority * 0.01f / n;
             // x is pitch, y is roll and z is yaw. An axis switched off reports no potential, so
             // other controls are counted on for it.
             var potential = new Vector3(usePitch ? direction.x * scale : 0f, useRoll ? direction.y * scale : 0f, useYaw ? direction.z * scale : 0f);
