@@ -74,23 +74,22 @@ namespace FENVAVAN.StarCraft
             float[] g = new float[3];
             for (int k = 0; k < 3; k++)
             {
-                float norm2 = 0f, dot = 0f;
+                float largestShare = 0f, dot = 0f;
                 Vector3 total = Vector3.zero;
                 for (int j = 0; j < n; j++)
                 {
-                    // dp is flap j's least-squares share of a unit torque on axis k. norm2 ends as
-                    // the largest share in magnitude.
+                    // dp is flap j's least-squares share of a unit torque on axis k.
                     float dp = Vector3.Dot(unit[j], cinv[k]);
-                    norm2 = Mathf.Max(norm2, Mathf.Abs(dp));
+                    largestShare = Mathf.Max(largestShare, Mathf.Abs(dp));
                     if (j == idx) dot = dp;
                     total += unit[j] * dp;
                 }
-                if (norm2 < 1e-12f) continue;                          // channel without torque authority
-                g[k] = dot / norm2;
+                if (largestShare < 1e-12f) continue;                   // channel without torque authority
+                g[k] = dot / largestShare;
                 // The sum of u·(A⁻¹u)_k over all flaps lies close to the k axis, so full[k] comes
-                // to about 1/norm2: the torque on that axis when the busiest flap is at full
-                // command.
-                total /= norm2;
+                // to about 1/largestShare: the torque on that axis when the busiest flap is at
+                // full command.
+                total /= largestShare;
                 full[k] = Mathf.Abs(total[k]);                         // |axis| actually achieved on this axis
             }
             gp = g[0]; gr = g[1]; gy = g[2];
@@ -284,7 +283,7 @@ namespace FENVAVAN.StarCraft
         {
             if (!FenvavanActive) return Vector3.zero;
             Vector3 hinge = pivot.forward, o = pivot.up;
-            float soleSign = 1f;                                      // flips with the airflow direction along the hinge axis
+            float flowSign = 1f;                                      // flips with the airflow direction along the hinge axis
             if (part.Rigidbody != null)
             {
                 // Krakensbane's frame velocity is added back so the airflow is the true velocity
@@ -295,7 +294,7 @@ namespace FENVAVAN.StarCraft
                 if (vRel.sqrMagnitude > 1f)
                 {
                     float v = Vector3.Dot(vRel.normalized, hinge);
-                    if (Mathf.Abs(v) > 0.05f) soleSign = Mathf.Sign(v);
+                    if (Mathf.Abs(v) > 0.05f) flowSign = Mathf.Sign(v);
                 }
             }
             float range = Mathf.Abs(ctrlSurfaceRange) * authorityLimiter * 0.01f;
@@ -303,7 +302,7 @@ namespace FENVAVAN.StarCraft
             float hi = Mathf.Clamp(restFold + range, 0f, maxFold);
             // Force difference between the ends of the command range, lo at +1 and hi at −1, i.e.
             // what a full swing delivers.
-            Vector3 force = soleSign * (PlatePush(lo, hinge, o) - PlatePush(hi, hinge, o)) * (deflectionLiftCoeff * M2_PER_LIFT_UNIT * plateCn);
+            Vector3 force = flowSign * (PlatePush(lo, hinge, o) - PlatePush(hi, hinge, o)) * (deflectionLiftCoeff * M2_PER_LIFT_UNIT * plateCn);
             Vector3 r = ctrlSurface.TransformPoint(copOffset) - com;
             // Torque in the vessel's reference frame, whose x, y and z the allocator reads as
             // pitch, roll and yaw.
