@@ -568,8 +568,7 @@ namespace FENVAVAN.StarCraft
                 List<Collider> b = vessel.parts[i].FindModelComponents<Collider>();
                 for (int k = 0; k < mine.Count; k++)
                     for (int m = 0; m < b.Count; m++)
-                        if (mine[k] == null || b[m] == null) continue;
-                        else
+                        if (mine[k] != null && b[m] != null)
                         {
                             Physics.IgnoreCollision(mine[k], b[m], true);
                             g.a.Add(mine[k]); g.b.Add(b[m]);
@@ -781,13 +780,13 @@ namespace FENVAVAN.StarCraft
             List<ModuleAnimateGeneric> mg = dp.FindModulesImplementing<ModuleAnimateGeneric>();
             for (int i = 0; i < mg.Count; i++) if (mg[i].animationName == doorAnimation) hasdoor = true;
             if (!hasdoor) return "no PEZ door";
-            Vector3 ay = part.transform.up;
+            Vector3 axis = part.transform.up;
             // Both forwards are projected onto the plane across the rack axis, so only the turn
             // about that axis is compared. The turn is not folded, so the two must point the same
             // way, within 3°.
-            Vector3 daxis = Vector3.ProjectOnPlane(part.transform.forward, ay);
-            Vector3 dax = Vector3.ProjectOnPlane(dp.transform.forward, ay);
-            float ang = Vector3.Angle(daxis, dax);
+            Vector3 rackForward = Vector3.ProjectOnPlane(part.transform.forward, axis);
+            Vector3 doorForward = Vector3.ProjectOnPlane(dp.transform.forward, axis);
+            float ang = Vector3.Angle(rackForward, doorForward);
             return ang < 3f ? "Yes" : "No (turn " + ang.ToString("0") + "°)";
         }
 
